@@ -14,13 +14,12 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class BepInPlugin : Attribute
     {
-        public readonly string GUID, Name, Version;
+        public readonly string GUID, Name;
 
         public BepInPlugin(string GUID, string Name, string Version)
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = Version;
         }
     }
 
@@ -99,57 +98,31 @@ namespace BepInEx.Configuration
     public sealed class ConfigFile
     {
         readonly string path;
-        // "section/key" to the text the file holds; bound entries are written back in bind order.
+        // "[section]key" to the text the file holds.
         readonly Dictionary<string, string> values = new Dictionary<string, string>();
-        readonly List<(string section, string key, string description)> bound = new List<(string, string, string)>();
+        readonly List<(string section, string text)> bound = new List<(string, string)>();
 
         public ConfigFile(string path)
         {
             this.path = path;
-            if (!File.Exists(path)) return;
             string section = "";
-            foreach (var line in File.ReadAllLines(path).Select(text => text.Trim()))
+            foreach (var line in File.Exists(path) ? File.ReadAllLines(path) : new string[0])
             {
-                if (line.StartsWith("[") && line.EndsWith("]")) section = line.Substring(1, line.Length - 2);
-                else if (!line.StartsWith("#") && line.Contains("="))
-                    values[section + "/" + line.Substring(0, line.IndexOf('=')).Trim()] = line.Substring(line.IndexOf('=') + 1).Trim();
+                var parts = line.Split('=');
+                if (line.StartsWith("[")) section = line.Trim();
+                else if (parts.Length == 2 && !line.StartsWith("#")) values[section + parts[0].Trim()] = parts[1].Trim();
             }
         }
 
+        // Takes the file's value when it has one, keeps it in range, and writes back all that is bound.
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription description)
         {
-            object value = defaultValue;
-            // An unreadable value falls back to the default, which is written back.
-            try
-            {
-                if (values.TryGetValue(section + "/" + key, out var text)) value = Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
-            }
-            catch (FormatException)
-            {
-            }
-            if (description.AcceptableValues != null) value = description.AcceptableValues.Clamp(value);
-            values[section + "/" + key] = Convert.ToString(value, CultureInfo.InvariantCulture);
-            bound.Add((section, key, description.Description));
-            Save();
-            return new ConfigEntry<T> { Value = (T)value };
-        }
-
-        void Save()
-        {
-            var lines = new List<string>();
-            foreach (var group in bound.GroupBy(entry => entry.section))
-            {
-                lines.Add("[" + group.Key + "]");
-                lines.Add("");
-                foreach (var entry in group)
-                {
-                    lines.Add("## " + entry.description);
-                    lines.Add(entry.key + " = " + values[entry.section + "/" + entry.key]);
-                    lines.Add("");
-                }
-            }
+            object value = values.TryGetValue("[" + section + "]" + key, out var text) ? Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture) : defaultValue;
+            value = description.AcceptableValues?.Clamp(value) ?? value;
+            bound.Add((section, "## " + description.Description + "\n" + key + " = " + Convert.ToString(value, CultureInfo.InvariantCulture) + "\n"));
             Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllLines(path, lines);
+            File.WriteAllLines(path, bound.GroupBy(entry => entry.section).Select(group => "[" + group.Key + "]\n\n" + string.Join("\n", group.Select(entry => entry.text))));
+            return new ConfigEntry<T> { Value = (T)value };
         }
     }
 }
