@@ -37,10 +37,10 @@ namespace HpRegenRebuilt
         static void Postfix(PlayerHealth __instance)
         {
             if (__instance == null) return;
-            var live = __instance.gameObject.GetComponent<RegenUpdater>();
+            var updater = __instance.gameObject.GetComponent<RegenUpdater>();
             // Reusing an existing component keeps a repeated Start from adding a second timer.
-            if (live == null) live = __instance.gameObject.AddComponent<RegenUpdater>();
-            live.Initialize(__instance);
+            if (updater == null) updater = __instance.gameObject.AddComponent<RegenUpdater>();
+            updater.Initialize(__instance);
         }
     }
 
