@@ -11,7 +11,7 @@ using Object = UnityEngine.Object;
 
 namespace HpRegenRebuilt
 {
-    [BepInPlugin("prinolix.hpregen", "HP Regen by Prinolix", "1.0.1")]
+    [BepInPlugin(Guid, Name, Version)]
     public sealed class Plugin : BaseUnityPlugin
     {
         public const string Guid = "prinolix.hpregen";
